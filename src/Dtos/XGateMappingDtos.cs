@@ -11,11 +11,10 @@ public class IamResultDto
     public string? AzureUserId { get; set; }
 
     /// <summary>
-    /// Seconds since the Unix epoch. An int only holds values up to 2147483647, so timestamps past
-    /// that point will not fit.
+    /// Seconds since the Unix epoch.
     /// </summary>
     [JsonPropertyName("expires_at_unix")]
-    public int? ExpiresAtUnix { get; set; }
+    public long? ExpiresAtUnix { get; set; }
 
     [JsonPropertyName("issuer")]
     public string? Issuer { get; set; }

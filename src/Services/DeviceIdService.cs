@@ -13,8 +13,7 @@ namespace NetAdminX.App.Service.XGateFeature.XGateCatalouge.Services;
 public static class DeviceIdService
 {
     /// <summary>
-    /// Returns "unknown" when no source yields a value. On Linux a missing /etc/machine-id throws
-    /// instead.
+    /// Returns "unknown" when no source yields a value.
     /// </summary>
     public static string GetMachineId()
     {
@@ -31,7 +30,8 @@ public static class DeviceIdService
         {
             // Most systemd distros:
             // /etc/machine-id
-            return File.ReadAllText("/etc/machine-id").Trim();
+            if (File.Exists("/etc/machine-id"))
+                return File.ReadAllText("/etc/machine-id").Trim();
         }
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
