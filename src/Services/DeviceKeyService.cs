@@ -128,8 +128,13 @@ public static class DeviceKeyService
             {
                 var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
                 var keyBytes = ec.ExportPkcs8PrivateKey();
-                // The private key is written unencrypted as PKCS#8 under ApplicationData.
-                File.WriteAllBytes(KeyFile, keyBytes);
+                // The private key is written unencrypted as PKCS#8 under ApplicationData; off
+                // Windows the file is created readable and writable by its owner alone.
+                var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows())
+                    options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                using (var fs = new FileStream(KeyFile, options))
+                    fs.Write(keyBytes);
                 result = ec;
             }
         }

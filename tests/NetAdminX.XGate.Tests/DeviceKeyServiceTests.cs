@@ -20,6 +20,8 @@ public class DeviceKeyServiceTests
 
         Assert.Equal(first, second);
         Assert.True(File.Exists(KeyFile));
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(KeyFile));
     }
 
     [Fact]
