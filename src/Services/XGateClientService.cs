@@ -110,7 +110,7 @@ public class XGateClientService
     string deviceSessionToken,
     string clientPublicKey)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, $"{_baseUrl}/api/wg/provision")
+        using var req = new HttpRequestMessage(HttpMethod.Post, $"{_baseUrl}/api/wg/provision")
         {
             Content = JsonContent.Create(new
             {
@@ -122,7 +122,7 @@ public class XGateClientService
 
         // Returns once headers arrive, so the template hash header can be read before the config
         // body is streamed.
-        var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+        using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
 
         if (!resp.IsSuccessStatusCode)
         {
